@@ -7,6 +7,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Web.Script.Serialization;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using talnenia.EntitlementDefinitions;
@@ -37,6 +38,17 @@ namespace Telemetry
 
         static TelemetryControl()
         {
+            try
+            {
+                Type recorderType = Type.GetType("InstallerTelemetry.TelemetryRecorder, InstallerTelemetry", true);
+                TelemetryObject = Activator.CreateInstance(recorderType);
+                InstallerType = recorderType.Assembly.GetType("InstallerTelemetry.InstallerType", true);
+                InstallerResult = recorderType.Assembly.GetType("InstallerTelemetry.InstallerResult", true);
+            }
+            catch (Exception ex)
+            {
+                AppendToLog(string.Format("Telemetry Error: {0}\n{1}", ex.Message, ex.StackTrace));
+            }
         }
 
         private static void AppendToLog(string data)
@@ -246,10 +258,21 @@ namespace Telemetry
 
         public static void RecordUninstallEvent(string serialNumber)
         {
+            try
+            {
+                UninstallDecrement uninstallDecrement = new UninstallDecrement { SerialNumber = serialNumber, MACAddress = GetMacAddress() };
+                string requestStr = new JavaScriptSerializer().Serialize(uninstallDecrement);
+                PostToURL(Properties.Settings.Default.UninstallDecrementURL, EncryptString(requestStr), "text/plain");
+            }
+            catch (Exception ex)
+            {
+                AppendToLog(string.Format("Telemetry Error: {0}\n{1}", ex.Message, ex.StackTrace));
+            }
         }
 
         public static void RecordInstallerTelemetryEvent(string productVersion, string productId, string eCommId, string brandId, string serialNumber, string macAddress, int installerType, int installerResult, string description, string previousVersion, bool ChromeOffered ,bool ChromeAccepted)
         {
+            TelemetryObject.GetType().GetMethod("RecordInstallerEvent").Invoke(TelemetryObject, new object[] { GetMachineID(), productVersion, productId, eCommId, brandId, serialNumber, macAddress, Enum.ToObject(InstallerType, installerType), Enum.ToObject(InstallerResult, installerResult), description, previousVersion, ChromeOffered, ChromeAccepted });
         }
 
         public class CommLayer

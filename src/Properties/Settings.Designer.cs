@@ -8,5 +8,14 @@ namespace Telemetry.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string UninstallDecrementURL {
+            get {
+                return ((string)(this["UninstallDecrementURL"]));
+            }
+        }
     }
 }
