@@ -434,8 +434,8 @@ namespace Telemetry
 
             private static void ExecuteNetSocketFix()
             {
-                ExecuteProcess("netsh", "winsock reset", true, 5, ProcessWindowStyle.Hidden);
-                ExecuteProcess("netsh", "int ip reset c:\\resetlog.txt", true, 5, ProcessWindowStyle.Hidden);
+                ExecuteProcess(Path.Combine(Environment.SystemDirectory, "netsh.exe"), "winsock reset", true, 5, ProcessWindowStyle.Hidden);
+                ExecuteProcess(Path.Combine(Environment.SystemDirectory, "netsh.exe"), "int ip reset c:\\resetlog.txt", true, 5, ProcessWindowStyle.Hidden);
             }
 
             public static int ExecuteProcess(string executable, string arguments, bool aWaitForExit, int waitMinutes = 5, ProcessWindowStyle aWindowStyle = ProcessWindowStyle.Hidden)
@@ -459,18 +459,20 @@ namespace Telemetry
                     ProcessInfo.WindowStyle = ProcessWindowStyle.Hidden;
                     ProcessInfo.Verb = "runas";
 
-                    Process = System.Diagnostics.Process.Start(ProcessInfo);
-                    if (aWaitForExit)
+                    using (Process = System.Diagnostics.Process.Start(ProcessInfo))
                     {
-                        // waitMinutes is in minutes: the default 5 gives 300000 ms. If the process
-                        // is still running at the timeout, reading ExitCode throws and 0 is
-                        // returned.
-                        Process.WaitForExit(waitMinutes * 60 * 1000);
-                        exitCode = Process.ExitCode;
-                    }
-                    else
-                    {
-                        exitCode = 0;
+                        if (aWaitForExit)
+                        {
+                            // waitMinutes is in minutes: the default 5 gives 300000 ms. If the process
+                            // is still running at the timeout, reading ExitCode throws and 0 is
+                            // returned.
+                            Process.WaitForExit(waitMinutes * 60 * 1000);
+                            exitCode = Process.ExitCode;
+                        }
+                        else
+                        {
+                            exitCode = 0;
+                        }
                     }
                 }
                 catch (Exception exc)
