@@ -449,25 +449,24 @@ namespace Telemetry
 
                 try
                 {
-                    ProcessStartInfo ProcessInfo = new ProcessStartInfo(executable);
-                    Process Process;
-                    ProcessInfo.Arguments = arguments;
-                    ProcessInfo.RedirectStandardOutput = false;
-                    ProcessInfo.CreateNoWindow = true;
-                    ProcessInfo.UseShellExecute = false;
-                    ProcessInfo.RedirectStandardError = false;
-                    ProcessInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                    ProcessInfo.Verb = "runas";
+                    ProcessStartInfo processInfo = new ProcessStartInfo(executable);
+                    processInfo.Arguments = arguments;
+                    processInfo.RedirectStandardOutput = false;
+                    processInfo.CreateNoWindow = true;
+                    processInfo.UseShellExecute = false;
+                    processInfo.RedirectStandardError = false;
+                    processInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                    processInfo.Verb = "runas";
 
-                    using (Process = System.Diagnostics.Process.Start(ProcessInfo))
+                    using (Process process = Process.Start(processInfo))
                     {
                         if (aWaitForExit)
                         {
                             // waitMinutes is in minutes: the default 5 gives 300000 ms. If the process
                             // is still running at the timeout, reading ExitCode throws and 0 is
                             // returned.
-                            Process.WaitForExit(waitMinutes * 60 * 1000);
-                            exitCode = Process.ExitCode;
+                            process.WaitForExit(waitMinutes * 60 * 1000);
+                            exitCode = process.ExitCode;
                         }
                         else
                         {
