@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net.NetworkInformation;
 using System.Net;
 using System.Security.Cryptography;
@@ -14,7 +13,6 @@ using talnenia.EntitlementDefinitions;
 using DeviceId;
 using DeviceId.Encoders;
 using DeviceId.Formatters;
-using System.Security;
 
 namespace Telemetry
 {
@@ -240,7 +238,7 @@ namespace Telemetry
                         try
                         {
                             //encrypt MachineID
-                            enmachineID = ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(sMachineID), null, DataProtectionScope.LocalMachine);
+                            enmachineID = ProtectedData.Protect(Encoding.UTF8.GetBytes(sMachineID), null, DataProtectionScope.LocalMachine);
                             // The protected value is written first. If only the "mid" write fails,
                             // the next read restores "mid" from it.
                             norton.SetValue(null, enmachineID, RegistryValueKind.Binary);
@@ -287,7 +285,7 @@ namespace Telemetry
                 {
                     // The separate thread is joined at once, so the caller still blocks until
                     // SendRequest returns. The reply comes back through the captured local.
-                    System.Threading.Thread postThread = new System.Threading.Thread(() => { response = SendRequest(url, data, contentType); });
+                    Thread postThread = new Thread(() => { response = SendRequest(url, data, contentType); });
                     postThread.Start();
                     postThread.Join();
                 }
@@ -366,10 +364,9 @@ namespace Telemetry
                 try
                 {
                     // Create POST data and convert it to a byte array.
-                    byte[] byteArray = null;
                     // ASCII turns each non-ASCII character into '?'. ContentLength has to equal
                     // the byte count, which ASCII keeps equal to the string length.
-                    byteArray = System.Text.Encoding.ASCII.GetBytes(data);
+                    byte[] byteArray = Encoding.ASCII.GetBytes(data);
                     request.ContentLength = byteArray.Length;
 
                     // Get Request stream.
