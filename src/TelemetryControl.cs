@@ -289,7 +289,7 @@ namespace Telemetry
                     postThread.Start();
                     postThread.Join();
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     // pass
                 }
@@ -341,7 +341,7 @@ namespace Telemetry
                     if (wasSuccessful)
                         response = RetrieveFromURL(request);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     // Any failure here runs the netsh resets, and an empty string is returned.
                     ExecuteNetSocketFix();
@@ -377,7 +377,7 @@ namespace Telemetry
                     // The finally still closes the stream after this return.
                     return true;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     ExecuteNetSocketFix();
                 }
@@ -408,7 +408,7 @@ namespace Telemetry
 
                     data = responseReader.ReadToEnd();
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                 }
                 finally
@@ -471,7 +471,7 @@ namespace Telemetry
                         }
                     }
                 }
-                catch (Exception exc)
+                catch (Exception)
                 {
                 }
 
