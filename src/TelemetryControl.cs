@@ -431,8 +431,9 @@ namespace Telemetry
 
             private static void ExecuteNetSocketFix()
             {
-                ExecuteProcess(Path.Combine(Environment.SystemDirectory, "netsh.exe"), "winsock reset", true, 5, ProcessWindowStyle.Hidden);
-                ExecuteProcess(Path.Combine(Environment.SystemDirectory, "netsh.exe"), "int ip reset c:\\resetlog.txt", true, 5, ProcessWindowStyle.Hidden);
+                string netshPath = Path.Combine(Environment.SystemDirectory, "netsh.exe");
+                ExecuteProcess(netshPath, "winsock reset", true, 5, ProcessWindowStyle.Hidden);
+                ExecuteProcess(netshPath, "int ip reset c:\\resetlog.txt", true, 5, ProcessWindowStyle.Hidden);
             }
 
             public static int ExecuteProcess(string executable, string arguments, bool aWaitForExit, int waitMinutes = 5, ProcessWindowStyle aWindowStyle = ProcessWindowStyle.Hidden)
